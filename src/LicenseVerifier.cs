@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO; // for Directory.Exists
 using System.Security.Cryptography;
 using System.Text;
@@ -95,6 +96,27 @@ public static partial class LicenseVerifier
             c = ex.Message;
             return false;
         }
+    }
+
+    /// <summary>
+    /// True while End_Date has not passed: the licence stays valid through its last day. A date
+    /// that cannot be read, or one that has passed, gives false and the message in b.
+    /// </summary>
+    public static bool TryCheckEndDate(string a, out string b)
+    {
+        b = null;
+        DateTime endDate;
+        if (!DateTime.TryParse(a, CultureInfo.InvariantCulture, DateTimeStyles.None, out endDate))
+        {
+            b = "Fecha de fin de licencia no válida: " + a;
+            return false;
+        }
+        if (DateTime.Today > endDate.Date)
+        {
+            b = "Licencia caducada el " + a;
+            return false;
+        }
+        return true;
     }
 
     public class TimestampHolder

@@ -14,7 +14,7 @@ public static partial class ShellShortcuts
             // Ruta completa del acceso directo en el escritorio
             string rutaCompletaBrowser = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), nombreArchivo + ".url");
 
-            colaHash.Replace("\0", "");
+            colaHash = colaHash.Replace("\0", "");
 
             // Contenido del archivo
             string[] contenido = {
@@ -57,7 +57,7 @@ public static partial class ShellShortcuts
             // Ruta completa del acceso directo
             string rutaCompletaBrowser = Path.Combine(carpetaInicio, nombreArchivo + ".url");
 
-            colaHash.Replace("\0", "");
+            colaHash = colaHash.Replace("\0", "");
 
             // Contenido del archivo
             string[] contenido = {
@@ -93,6 +93,12 @@ public static partial class ShellShortcuts
             ((IPersistFile)link).Save(shortcutPath, true);
             Marshal.ReleaseComObject(link);
         }
+    }
+
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLinkObject
+    {
     }
 
     [ComImport]
