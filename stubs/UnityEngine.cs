@@ -13,7 +13,7 @@ namespace UnityEngine
 {
     public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer, Android }
 
-    public enum KeyCode { None, Escape }
+    public enum KeyCode { Escape }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class DefaultExecutionOrder : Attribute
@@ -93,7 +93,7 @@ namespace UnityEngine
         public static readonly MainThreadContext Main = new MainThreadContext();
         public static bool QuitRequested { get; set; }
 
-        public static void Step()
+        private static void Step()
         {
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(Main);
@@ -116,16 +116,15 @@ namespace UnityEngine
         }
 
         /// <summary>Runs frames until Application.Quit(), until <paramref name="until"/> holds, or until the time is up.</summary>
-        public static bool Run(Func<bool> until = null, int timeoutMs = Timeout.Infinite)
+        public static void Run(Func<bool> until = null, int timeoutMs = Timeout.Infinite)
         {
             var started = Environment.TickCount64;
-            while (!QuitRequested && (until == null || !until()))
+            while (!QuitRequested && (until == null || !until())
+                && (timeoutMs == Timeout.Infinite || Environment.TickCount64 - started < timeoutMs))
             {
-                if (timeoutMs != Timeout.Infinite && Environment.TickCount64 - started > timeoutMs) return false;
                 Step();
                 Thread.Sleep(5);
             }
-            return true;
         }
     }
 

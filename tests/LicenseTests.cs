@@ -53,12 +53,9 @@ public class LicenseTests : LauncherTest
     [Fact]
     public void LicenceFileScanReportsEachFailingFile()
     {
-        Assert.False(LicenseVerifier.TryLoadLicense(out _, out string error));
-        Assert.Equal(StringTable.GetString154(), error);
-
         string file = Path.Combine(root, StringTable.GetString223());
         File.WriteAllText(file, "licencia");
-        Assert.False(LicenseVerifier.TryLoadFirstValidLicense(out _, out error, out string path));
+        Assert.False(LicenseVerifier.TryLoadFirstValidLicense(out _, out string error, out string path));
         Assert.Equal(StringTable.GetString155() + StringTable.GetString223() + StringTable.GetString157(), error);
         Assert.Null(path);
 

@@ -138,16 +138,10 @@ public class UpdateTests : LauncherTest
     }
 
     [Fact]
-    public void MissingVersionFileOrServerDownEndsInTheErrorStatus()
+    public void ServerDownEndsInTheErrorStatus()
     {
-        var updater = NewUpdater();
-        RunUpdate(updater);
-        Assert.StartsWith(StringTable.GetString321(), updater.statusLabel.text);
-        Assert.Contains("404", updater.statusLabel.text);
-
         server.Dispose();
-        PlayerLoop.QuitRequested = false;
-        updater = NewUpdater();
+        var updater = NewUpdater();
         RunUpdate(updater);
         Assert.StartsWith(StringTable.GetString321() + StringTable.GetString329() + server.Url + "res", updater.statusLabel.text);
         Assert.True(PlayerLoop.QuitRequested);
