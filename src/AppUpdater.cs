@@ -28,6 +28,7 @@ public class AppUpdater : MonoBehaviour
     private bool isSaveLogined;
     private bool _updateCheckStarted;
     private bool isReadyToLaunch;
+    private bool isSceneReloading;
     private string cachedCacheFolderName;
     private string cachedUsername;
     private string cachedPassword;
@@ -109,7 +110,7 @@ public class AppUpdater : MonoBehaviour
             ParseCommandLineParams();
             RunApplicationDirectly();
         }
-        else
+        else if (!isSceneReloading)
         {
             QuitUpdate();
         }
@@ -193,6 +194,7 @@ public class AppUpdater : MonoBehaviour
                     PlayerPrefs.SetString(StringTable.GetString298(), StringTable.GetString299());
                     PlayerPrefs.Save();
                     UpdateStatus(StringTable.GetString310());
+                    isSceneReloading = true;
                     SceneManager.LoadScene(SceneManager.GetActiveScene().name);
                 }
                 return;

@@ -52,7 +52,7 @@ public static partial class ShellShortcuts
     {
         try
         {
-            string carpetaInicio = Environment.GetFolderPath((Environment.SpecialFolder)96);
+            string carpetaInicio = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup);
 
             // Ruta completa del acceso directo
             string rutaCompletaBrowser = Path.Combine(carpetaInicio, nombreArchivo + ".url");
@@ -84,14 +84,19 @@ public static partial class ShellShortcuts
                                  string description)
         {
             IShellLink link = (IShellLink)new ShellLinkObject();
+            try
+            {
+                link.SetPath(targetPathAndParam);
+                link.SetWorkingDirectory(workingDirectory);
+                link.SetIconLocation(iconPath, 0);
+                link.SetDescription(description);
 
-            link.SetPath(targetPathAndParam);
-            link.SetWorkingDirectory(workingDirectory);
-            link.SetIconLocation(iconPath, 0);
-            link.SetDescription(description);
-
-            ((IPersistFile)link).Save(shortcutPath, true);
-            Marshal.ReleaseComObject(link);
+                ((IPersistFile)link).Save(shortcutPath, true);
+            }
+            finally
+            {
+                Marshal.ReleaseComObject(link);
+            }
         }
     }
 

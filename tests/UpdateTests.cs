@@ -186,21 +186,27 @@ public class UpdateTests : LauncherTest
     }
 
     [Fact]
-    public void InfoFileIsWrittenOnTheDesktopWithItsFourLines()
+    public void InfoFilesAreWrittenOnTheDesktopAndInTheCommonStartupFolderWithTheirFourLines()
     {
         string home = Environment.GetEnvironmentVariable("HOME");
+        string workingDirectory = Directory.GetCurrentDirectory();
         Environment.SetEnvironmentVariable("HOME", root);
+        // The common startup folder is "" here, so its file lands in the working directory.
+        Directory.SetCurrentDirectory(root);
         try
         {
             Directory.CreateDirectory(Path.Combine(root, "Desktop"));
+            var lines = new[] { "[DEFAULT]", "URL=app://abrir?id=7", "[InternetShortcut]", "IconFile=icono.ico" };
 
             ShellShortcuts.WriteInfoFile("Proyecto", "app://abrir?id=7\0", "icono.ico");
+            ShellShortcuts.WriteInfoFileCommon("Comun", "app://abrir?id=7", "icono.ico");
 
-            Assert.Equal(new[] { "[DEFAULT]", "URL=app://abrir?id=7", "[InternetShortcut]", "IconFile=icono.ico" },
-                File.ReadAllLines(Path.Combine(root, "Desktop", "Proyecto.url")));
+            Assert.Equal(lines, File.ReadAllLines(Path.Combine(root, "Desktop", "Proyecto.url")));
+            Assert.Equal(lines, File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), "Comun.url")));
         }
         finally
         {
+            Directory.SetCurrentDirectory(workingDirectory);
             Environment.SetEnvironmentVariable("HOME", home);
         }
     }
