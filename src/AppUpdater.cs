@@ -29,12 +29,12 @@ public class AppUpdater : MonoBehaviour
     private bool _updateCheckStarted;
     private bool isReadyToLaunch;
     private bool isSceneReloading;
-    private string cachedCacheFolderName;
+    private string uriScheme;
     private string cachedUsername;
     private string cachedPassword;
     private bool isUpdateAvailable;
-    private string CachedFolderName = StringTable.GetString454();
-    private string launcherExePath = StringTable.GetString47();
+    private string cacheFolderName = StringTable.GetString454();
+    private string appExePath = StringTable.GetString47();
 
     void Awake()
     {
@@ -173,7 +173,7 @@ public class AppUpdater : MonoBehaviour
                 UnityEngine.Debug.Log(StringTable.GetString307() + installedStamp + StringTable.GetString308() + remoteStamp + StringTable.GetString309());
             }
 
-            isUpdateAvailable = versionChanged | stampChanged;
+            isUpdateAvailable = versionChanged || stampChanged;
             string destinationFolder = GetCacheDirectory();
 
             if (!isUpdateAvailable)
@@ -184,7 +184,7 @@ public class AppUpdater : MonoBehaviour
                 string installedExe = GetInstalledExePath();
                 if (File.Exists(installedExe))
                 {
-                    launcherExePath = installedExe;
+                    appExePath = installedExe;
                     isReadyToLaunch = true;
                 }
 
@@ -321,10 +321,10 @@ public class AppUpdater : MonoBehaviour
             UpdateStatus(StringTable.GetString319());
             if (progressBar) progressBar.value = 1f;
 
-            launcherExePath = GetInstalledExePath();
-            if (!File.Exists(launcherExePath))
+            appExePath = GetInstalledExePath();
+            if (!File.Exists(appExePath))
             {
-                UpdateStatus(StringTable.GetString320() + launcherExePath);
+                UpdateStatus(StringTable.GetString320() + appExePath);
                 isReadyToLaunch = false;
                 return;
             }
@@ -392,7 +392,7 @@ public class AppUpdater : MonoBehaviour
         Application.Quit();
     }
 
-    private string getAppName()
+    private string GetAppName()
     {
         return RuntimeConfig.ApplicationName;
     }
@@ -409,12 +409,12 @@ public class AppUpdater : MonoBehaviour
 
     private string GetCacheDirectory()
     {
-        return Path.Combine(Path.GetDirectoryName(GetExePath()), CachedFolderName);
+        return Path.Combine(Path.GetDirectoryName(GetExePath()), cacheFolderName);
     }
 
     private string GetInstalledExePath()
     {
-        return Path.Combine(GetCacheDirectory(), getAppName() + StringTable.GetString401());
+        return Path.Combine(GetCacheDirectory(), GetAppName() + StringTable.GetString401());
     }
 
     private void SyncLauncherIntoCache()
@@ -486,9 +486,9 @@ public class AppUpdater : MonoBehaviour
         try
         {
             string appName = Singleton<LicenseManager>.Instance.AppName;
-            cachedCacheFolderName = ToSlug(appName);
-            RegisterUriScheme(cachedCacheFolderName, appName);
-            UnityEngine.Debug.Log(StringTable.GetString332() + cachedCacheFolderName + StringTable.GetString333() + appName + StringTable.GetString326());
+            uriScheme = ToSlug(appName);
+            RegisterUriScheme(uriScheme, appName);
+            UnityEngine.Debug.Log(StringTable.GetString332() + uriScheme + StringTable.GetString333() + appName + StringTable.GetString326());
         }
         catch (Exception ex)
         {
@@ -574,7 +574,7 @@ public class AppUpdater : MonoBehaviour
         if (args != null && args.Length > 1)
         {
             string link = args[1];
-            if (!string.IsNullOrEmpty(link) && link.StartsWith(cachedCacheFolderName + StringTable.GetString369(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(link) && link.StartsWith(uriScheme + StringTable.GetString369(), StringComparison.OrdinalIgnoreCase))
             {
                 var paramsDictionary = ParseQueryParameters(link);
                 paramsDictionary.TryGetValue(StringTable.GetString370(), out cachedUsername);
@@ -651,7 +651,7 @@ public class AppUpdater : MonoBehaviour
                 return;
             }
 
-            string appName = getAppName();
+            string appName = GetAppName();
             if (string.IsNullOrEmpty(appName))
             {
                 UpdateStatus(StringTable.GetString459());
