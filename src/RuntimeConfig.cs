@@ -23,7 +23,7 @@ public static class RuntimeConfig
 			}
 			else
 			{
-				return Settings_PC.fi().URL_API.Trim();
+				return Settings_PC.Load().URL_API.Trim();
 			}
 		}
 	}
@@ -38,7 +38,7 @@ public static class RuntimeConfig
 			}
 			else
 			{
-				return Settings_PC.fi().URL_Resources.Trim();
+				return Settings_PC.Load().URL_Resources.Trim();
 			}
 		}
 	}
@@ -53,7 +53,7 @@ public static class RuntimeConfig
 			}
 			else
 			{
-				return Settings_PC.fi().application.Trim();
+				return Settings_PC.Load().application.Trim();
 			}
 		}
 	}
@@ -68,7 +68,7 @@ public static class RuntimeConfig
 			}
 			else
 			{
-				return Settings_PC.fi().Scene_Group.Trim();
+				return Settings_PC.Load().Scene_Group.Trim();
 			}
 		}
 	}
@@ -94,7 +94,7 @@ public static class RuntimeConfig
 		get
 		{
 			if (Application.platform == RuntimePlatform.Android) return false;
-			return Settings_PC.fi().activateProjectors;
+			return Settings_PC.Load().activateProjectors;
 		}
 	}
 
@@ -105,7 +105,7 @@ public static class RuntimeConfig
 		{
 			if (!LicenseManager.Instance.DEV || Application.platform == RuntimePlatform.Android)
 				return false;
-			return Settings_PC.fi().debugMode;
+			return Settings_PC.Load().debugMode;
 		}
 	}
 }

@@ -13,7 +13,7 @@ public class Settings_PC
 	public bool activateProjectors;
 	public bool debugMode;
 
-	public static Settings_PC fi()
+	public static Settings_PC Load()
 	{
 		string path = Path.Combine(Directory.GetParent(Application.dataPath).FullName, "Settings_PC.json");
 		// Sin fichero, valores por defecto
