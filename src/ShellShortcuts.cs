@@ -7,21 +7,21 @@ using App.Text;
 
 public static partial class ShellShortcuts
 {
-    public static void WriteInfoFile(string nombreArchivo, string colaHash, string direccionXML)
+    public static void WriteInfoFile(string nombreArchivo, string url, string rutaIcono)
     {
         try
         {
             // Ruta completa del acceso directo en el escritorio
             string rutaCompletaBrowser = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), nombreArchivo + ".url");
 
-            colaHash = colaHash.Replace("\0", "");
+            url = url.Replace("\0", "");
 
             // Contenido del archivo
             string[] contenido = {
 						"[DEFAULT]",
-						"URL=" + colaHash,
+						"URL=" + url,
 						"[InternetShortcut]",
-						"IconFile=" + direccionXML
+						"IconFile=" + rutaIcono
 					};
             File.WriteAllLines(rutaCompletaBrowser, contenido, Encoding.UTF8);
             UnityEngine.Debug.Log("Acceso directo de viaje en proyecto creado con éxito en: " + rutaCompletaBrowser);
@@ -48,7 +48,7 @@ public static partial class ShellShortcuts
         }
     }
 
-    public static void WriteInfoFileCommon(string nombreArchivo, string colaHash, string direccionXML)
+    public static void WriteInfoFileCommon(string nombreArchivo, string url, string rutaIcono)
     {
         try
         {
@@ -57,14 +57,14 @@ public static partial class ShellShortcuts
             // Ruta completa del acceso directo
             string rutaCompletaBrowser = Path.Combine(carpetaInicio, nombreArchivo + ".url");
 
-            colaHash = colaHash.Replace("\0", "");
+            url = url.Replace("\0", "");
 
             // Contenido del archivo
             string[] contenido = {
 						"[DEFAULT]",
-						"URL=" + colaHash,
+						"URL=" + url,
 						"[InternetShortcut]",
-						"IconFile=" + direccionXML
+						"IconFile=" + rutaIcono
 					};
             File.WriteAllLines(rutaCompletaBrowser, contenido, Encoding.UTF8);
             UnityEngine.Debug.Log("Acceso directo de viaje en proyecto creado con éxito en: " + rutaCompletaBrowser);
